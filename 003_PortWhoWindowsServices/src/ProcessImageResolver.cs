@@ -171,7 +171,7 @@ internal sealed class ProcessImageResolver
             // and may be null.
             string? name = LookupName(processId);
             // ERROR_INVALID_PARAMETER is what OpenProcess gives for an ID with no process behind
-            // it, so it maps to NotRunning. Any other error is reported with its system message.
+            // it, so it maps to NotFound. Any other error is reported with its system message.
             return error switch
             {
                 ErrorAccessDenied => new ProcessImage(
@@ -180,12 +180,12 @@ internal sealed class ProcessImageResolver
                     null,
                     "Windows denied access to the process; it is protected or runs with higher privileges."),
                 ErrorInvalidParameter => new ProcessImage(
-                    ProcessLookupStatus.NotRunning,
+                    ProcessLookupStatus.NotFound,
                     name,
                     null,
                     NoLongerExistsDetail),
                 _ => new ProcessImage(
-                    ProcessLookupStatus.Unavailable,
+                    ProcessLookupStatus.Failed,
                     name,
                     null,
                     new Win32Exception(error).Message),
@@ -209,7 +209,7 @@ internal sealed class ProcessImageResolver
             // 1,600, which lies in the future. The test is skipped when times are unreadable or
             // the clock was set back.
             return new ProcessImage(
-                ProcessLookupStatus.NotRunning,
+                ProcessLookupStatus.NotFound,
                 LookupName(processId),
                 null,
                 ReusedDetail);
@@ -227,7 +227,7 @@ internal sealed class ProcessImageResolver
             // Report the error captured when the path query failed; later calls could
             // have overwritten the last error.
             return new ProcessImage(
-                ProcessLookupStatus.Unavailable,
+                ProcessLookupStatus.Failed,
                 LookupName(processId),
                 null,
                 "Could not read the executable path: " + new Win32Exception(queryError).Message);
@@ -236,7 +236,7 @@ internal sealed class ProcessImageResolver
         // A running process with a known path. Its name is the file name without extension:
         // C:\Tools\app.exe gives "app".
         return new ProcessImage(
-            ProcessLookupStatus.Running,
+            ProcessLookupStatus.Resolved,
             Path.GetFileNameWithoutExtension(win32Path),
             win32Path,
             null);
@@ -356,7 +356,7 @@ internal sealed class ProcessImageResolver
 
         // With no path of either kind, the name falls back to the snapshot and may be null.
         return new ProcessImage(
-            ProcessLookupStatus.NotRunning,
+            ProcessLookupStatus.NotFound,
             namePath is null ? LookupName(processId) : Path.GetFileNameWithoutExtension(namePath),
             executablePath,
             detail);

@@ -70,14 +70,14 @@ internal static class EndpointFormatting
     /// </returns>
     internal static string ProcessLabel(ProcessInfo process)
     {
-        // Resolved and NotFound print the bare name, or "(unknown)" when it is null. Any other
-        // status adds a suffix, so AccessDenied gives "svchost.exe (access denied)" or just
-        // "(access denied)" without a name, and any status not listed gets "(lookup failed)".
+        // Resolved prints the bare name, or "(unknown)" when it is null. Any other status adds a
+        // suffix, so AccessDenied gives "svchost.exe (access denied)" or just "(access denied)"
+        // without a name, NotFound gives "(exited)", and any status not listed gets "(lookup failed)".
         return process.Status switch
         {
-            ProcessLookupStatus.Resolved or ProcessLookupStatus.NotFound => process.Name ?? "(unknown)",
+            ProcessLookupStatus.Resolved => process.Name ?? "(unknown)",
             ProcessLookupStatus.AccessDenied => Suffix(process.Name, "(access denied)"),
-            ProcessLookupStatus.Exited => Suffix(process.Name, "(exited)"),
+            ProcessLookupStatus.NotFound => Suffix(process.Name, "(exited)"),
             _ => Suffix(process.Name, "(lookup failed)"),
         };
     }
@@ -99,9 +99,9 @@ internal static class EndpointFormatting
         return signature.Status switch
         {
             SignatureStatus.NotChecked => "-",
-            SignatureStatus.Signed => signature.Publisher ?? "signed",
+            SignatureStatus.EmbeddedSigned => signature.Publisher ?? "signed",
             SignatureStatus.CatalogSigned => signature.Publisher is null ? "catalog-signed" : $"{signature.Publisher} (catalog)",
-            SignatureStatus.Unsigned => "unsigned",
+            SignatureStatus.NotSigned => "unsigned",
             SignatureStatus.Invalid => "INVALID",
             SignatureStatus.Unavailable => "unavailable",
             _ => signature.Status.ToString(),
@@ -129,9 +129,9 @@ internal static class EndpointFormatting
         return signature.Status switch
         {
             SignatureStatus.NotChecked => "not checked",
-            SignatureStatus.Signed => $"signed by {SignerName(signature)}{issuer}",
+            SignatureStatus.EmbeddedSigned => $"signed by {SignerName(signature)}{issuer}",
             SignatureStatus.CatalogSigned => $"catalog-signed by {SignerName(signature)}{issuer}",
-            SignatureStatus.Unsigned => "unsigned",
+            SignatureStatus.NotSigned => "unsigned",
             SignatureStatus.Invalid => "INVALID"
                 + (signature.Signer is null ? string.Empty : $" (claims {SignerName(signature)})")
                 + $": {signature.Detail ?? "verification failed"}",

@@ -9,6 +9,7 @@
 using System.Windows;
 using PortWho.Windows.Services;
 using PortWho.Desktop.Services;
+using PortWho.Desktop.Settings;
 using PortWho.Presentation.Inspection;
 using PortWho.Presentation.Services;
 using PortWho.Presentation.ViewModels;
@@ -131,7 +132,7 @@ public partial class App : Application
         // placement is kept when Read returns null.
         _settings = _settings with
         {
-            Theme = _theme?.Preference ?? ThemePreference.System,
+            Theme = _theme?.Preference ?? ThemePreference.Auto,
             AutoRefresh = _viewModel.AutoRefreshEnabled,
             AutoRefreshSeconds = (int)_viewModel.AutoRefreshOption.Interval.TotalSeconds,
             RestrictedNoticeDismissed = _viewModel.RestrictedNoticeDismissed,

@@ -92,7 +92,7 @@ public static class EndpointExport
         var process = inspected.Process;
         // The display state is worked out from the process and its signature together.
         // DescribeSignature then pairs it with the raw signature fields.
-        var signature = EndpointText.SignatureState(process, process.Signature);
+        var signature = EndpointText.SignatureState(process, process.Signature, false);
 
         var builder = new StringBuilder();
         builder.Append(EndpointText.Protocol(endpoint.Protocol)).Append(' ')

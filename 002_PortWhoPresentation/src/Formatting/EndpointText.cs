@@ -84,22 +84,22 @@ public static class EndpointText
         ArgumentNullException.ThrowIfNull(process);
         // A known name always wins, even for an exited process; without one, the fallback depends
         // on status.
-        return process.Name ?? (process.Status == ProcessLookupStatus.Exited ? "Exited process" : "Unknown process");
+        return process.Name ?? (process.Status == ProcessLookupStatus.NotFound ? "Exited process" : "Unknown process");
     }
 
     public static string ProcessStatusLabel(ProcessLookupStatus status) => status switch
     {
-        ProcessLookupStatus.Found => string.Empty,
-        ProcessLookupStatus.RestrictedAccess => "Restricted",
-        ProcessLookupStatus.Exited => "Exited",
+        ProcessLookupStatus.Resolved => string.Empty,
+        ProcessLookupStatus.AccessDenied => "Restricted",
+        ProcessLookupStatus.NotFound => "Exited",
         ProcessLookupStatus.System => "System",
-        ProcessLookupStatus.LookupFailed => "Lookup failed",
+        ProcessLookupStatus.Failed => "Lookup failed",
         _ => status.ToString(),
     };
 
     /// <summary>
     /// A plain-language account of a row's process lookup; empty for an ordinary
-    /// <see cref="ProcessLookupStatus.Found"/> row.
+    /// <see cref="ProcessLookupStatus.Resolved"/> row.
     /// </summary>
     public static string ProcessStatusExplanation(ProcessInfo process)
     {
@@ -107,25 +107,25 @@ public static class EndpointText
 
         return process.Status switch
         {
-            ProcessLookupStatus.Found when FilePaths.HasTrailingDotOrSpace(process.ExecutablePath) =>
+            ProcessLookupStatus.Resolved when FilePaths.HasTrailingDotOrSpace(process.ExecutablePath) =>
                 "The executable's path has a name that ends in a dot or a space. File Explorer and most "
                     + "other programs drop that character and would show a different file with almost the "
                     + "same name. PortWho reads and verifies the file exactly as the process uses it.",
 
-            ProcessLookupStatus.Found => string.Empty,
+            ProcessLookupStatus.Resolved => string.Empty,
 
-            ProcessLookupStatus.RestrictedAccess =>
+            ProcessLookupStatus.AccessDenied =>
                 "Windows does not let PortWho open this process: it is protected or runs under another "
                     + "account, such as SYSTEM or a service account. The name comes from the system process "
                     + "list. The executable path and signature cannot be read without administrator rights, "
                     + "and some protected processes hide them even from administrators.",
 
-            ProcessLookupStatus.Exited when process.ExecutablePath is not null =>
+            ProcessLookupStatus.NotFound when process.ExecutablePath is not null =>
                 $"{Sentence(process.Detail, ExitedFallback)} The name and executable are those of the "
                     + "program that opened the socket; the signature describes that file as it is now. "
                     + ExitedAdvice,
 
-            ProcessLookupStatus.Exited => $"{Sentence(process.Detail, ExitedFallback)} {ExitedAdvice}",
+            ProcessLookupStatus.NotFound => $"{Sentence(process.Detail, ExitedFallback)} {ExitedAdvice}",
 
             ProcessLookupStatus.System when process.ProcessId == WindowsKernelPseudoProcessId =>
                 "This port is owned by the Windows kernel rather than by a program. Kernel-mode components "
@@ -135,7 +135,7 @@ public static class EndpointText
 
             ProcessLookupStatus.System => process.Detail ?? "Kernel pseudo-process; it has no executable file.",
 
-            ProcessLookupStatus.LookupFailed =>
+            ProcessLookupStatus.Failed =>
                 $"PortWho could not read this process: {Clause(process.Detail, "the lookup failed for an unknown reason")}.",
 
             _ => process.Detail ?? string.Empty,
@@ -162,7 +162,7 @@ public static class EndpointText
         {
             SignatureStatus.EmbeddedSigned => SignatureDisplayState.EmbeddedSigned,
             SignatureStatus.CatalogSigned => SignatureDisplayState.CatalogSigned,
-            SignatureStatus.Unsigned => SignatureDisplayState.NotSigned,
+            SignatureStatus.NotSigned => SignatureDisplayState.NotSigned,
             SignatureStatus.Invalid => SignatureDisplayState.Invalid,
             SignatureStatus.Unavailable => SignatureDisplayState.Unavailable,
             _ when process.Status == ProcessLookupStatus.System => SignatureDisplayState.NotApplicable,
@@ -245,7 +245,7 @@ public static class EndpointText
             SignatureDisplayState.NotChecked when process.ExecutablePath is not null =>
                 "Not checked: verification was cancelled before it finished. Refresh to verify this file.",
 
-            SignatureDisplayState.NotChecked when process.Status == ProcessLookupStatus.RestrictedAccess =>
+            SignatureDisplayState.NotChecked when process.Status == ProcessLookupStatus.AccessDenied =>
                 "Not checked: Windows hides the executable path of this process, so there is no file to verify.",
 
             SignatureDisplayState.NotChecked =>

@@ -131,7 +131,7 @@ public sealed class CachingSignatureVerifier : ISignatureService
     }
 
     private static bool IsCacheable(SignatureStatus status) =>
-        status is SignatureStatus.EmbeddedSigned or SignatureStatus.CatalogSigned or SignatureStatus.Unsigned;
+        status is SignatureStatus.EmbeddedSigned or SignatureStatus.CatalogSigned or SignatureStatus.NotSigned;
 
     private sealed record CacheEntry(FileStamp Stamp, SignatureInfo Signature);
 }

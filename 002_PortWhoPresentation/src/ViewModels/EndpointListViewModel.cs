@@ -1,28 +1,8 @@
 /*
- * Shared vocabulary for the endpoint list: how a filter edit is classed so that search typing can
- * be waited out, the host actions rows call back into, the sortable columns, the list's display
- * states and the notice kinds.
+ * Shared vocabulary for the endpoint list: the host actions rows call back into, the sortable
+ * columns, the list's display states and the notice kinds.
  */
 namespace PortWho.Presentation.ViewModels;
-
-/// <summary>Whether a filter change should wait out the typing that caused it.</summary>
-public enum FilterChangeKind
-{
-    /// <summary>The port box.</summary>
-    Port,
-
-    /// <summary>The PID box.</summary>
-    ProcessId,
-
-    /// <summary>The search box, which is worth waiting for.</summary>
-    Search,
-
-    /// <summary>One of the immediate choices.</summary>
-    Choice,
-
-    /// <summary>The filters were cleared.</summary>
-    Cleared,
-}
 
 /// <summary>Host actions a view model cannot perform on its own.</summary>
 internal interface IEndpointActions

@@ -92,11 +92,10 @@ public sealed class EndpointRowViewModel : ObservableObject
     public string ProcessStatusText { get; }
     public bool IsProcessRestricted => Process.Status == ProcessLookupStatus.AccessDenied;
     /// <summary>
-    /// A superset of IsProcessRestricted: AccessDenied sets both, while Unavailable or TimedOut set
-    /// only this one.
+    /// A superset of IsProcessRestricted: AccessDenied sets both, while Failed sets only this one.
     /// </summary>
     public bool HasProcessIssue => Process.Status is ProcessLookupStatus.AccessDenied
-        or ProcessLookupStatus.Unavailable or ProcessLookupStatus.TimedOut;
+        or ProcessLookupStatus.Failed;
     public string ServicesText { get; }
     public string? ServicesToolTip { get; }
     public string? ExecutablePath => Process.ExecutablePath;
@@ -116,10 +115,11 @@ public sealed class EndpointRowViewModel : ObservableObject
     public string PublisherText => EndpointText.PublisherColumn(SignatureState, _signature);
     public string SignatureVerdictText => EndpointText.SignatureVerdict(SignatureState);
     /// <summary>
-    /// Only a Valid or Invalid state with a known publisher appends " by " and the publisher; every
+    /// Only a signed or Invalid state with a known publisher appends " by " and the publisher; every
     /// other case gives the verdict text alone.
     /// </summary>
-    public string SignatureSummaryText => SignatureState is SignatureDisplayState.Valid or SignatureDisplayState.Invalid &&
+    public string SignatureSummaryText => SignatureState is SignatureDisplayState.EmbeddedSigned or SignatureDisplayState.CatalogSigned
+                                          or SignatureDisplayState.Invalid &&
                                           _signature.Publisher is { } publisher
         ? $"{SignatureVerdictText} by {publisher}"
         : SignatureVerdictText;

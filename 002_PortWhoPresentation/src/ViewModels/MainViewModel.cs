@@ -848,10 +848,11 @@ public sealed class MainViewModel : ObservableObject, IEndpointActions, IDisposa
                 }
                 else
                 {
-                    // A new row, or a reused row holding a Good, Invalid or NotSigned result that
+                    // A new row, or a reused row holding a signed, Invalid or NotSigned result that
                     // the cache no longer has, is marked pending. A reused row with any other
                     // status keeps it on screen. Either way the row is queued for verification.
-                    if (!reusable || existing.Signature.Status is SignatureStatus.Good or SignatureStatus.Invalid or SignatureStatus.NotSigned)
+                    if (!reusable || existing.Signature.Status is SignatureStatus.EmbeddedSigned or SignatureStatus.CatalogSigned
+                        or SignatureStatus.Invalid or SignatureStatus.NotSigned)
                     {
                         existing.MarkSignaturePending();
                     }
@@ -1263,7 +1264,7 @@ public sealed class MainViewModel : ObservableObject, IEndpointActions, IDisposa
 
         try
         {
-            await _files.WriteAllTextAsync(path, document, encoding).ConfigureAwait(true);
+            await _files.WriteAllTextAsync(path, document, encoding, CancellationToken.None).ConfigureAwait(true);
             ShowMessage($"Exported {noun} to {Path.GetFileName(path)}.");
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException or System.Security.SecurityException)

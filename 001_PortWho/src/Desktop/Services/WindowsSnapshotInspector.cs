@@ -19,7 +19,7 @@ namespace PortWho.Desktop.Services;
 /// </summary>
 internal sealed class WindowsSnapshotInspector : IProcessInspector, IInspectionWarnings
 {
-    private readonly WindowsProcessInspector _inner = new(elevated: false);
+    private readonly WindowsProcessInspector _inner = new(checkSignatures: false);
 
     /// <summary>
     /// The list is empty or holds one line. Trailing periods are trimmed so the message ends with
