@@ -221,46 +221,46 @@ internal static class CommandLineParser
                 case "-h":
                 case "-?":
                 case "/?":
-                case "--help":
+                case "--help" when inlineValue is null:
                     // Help and version do not end the scan, so "-h 99999" still fails on the
                     // invalid port.
                     showHelp = true;
                     break;
 
-                case "--version":
+                case "--version" when inlineValue is null:
                     showVersion = true;
                     break;
 
                 case "-j":
-                case "--json":
+                case "--json" when inlineValue is null:
                     json = true;
                     break;
 
                 case "-d":
-                case "--details":
+                case "--details" when inlineValue is null:
                     details = true;
                     break;
 
-                case "--tcp":
+                case "--tcp" when inlineValue is null:
                     tcp = true;
                     break;
 
-                case "--udp":
+                case "--udp" when inlineValue is null:
                     udp = true;
                     break;
 
                 case "-4":
-                case "--ipv4":
+                case "--ipv4" when inlineValue is null:
                     ipv4 = true;
                     break;
 
                 case "-6":
-                case "--ipv6":
+                case "--ipv6" when inlineValue is null:
                     ipv6 = true;
                     break;
 
-                case "--no-signature":
-                case "--no-signatures":
+                case "--no-signature" when inlineValue is null:
+                case "--no-signatures" when inlineValue is null:
                     skipSignatures = true;
                     break;
 

@@ -6,6 +6,7 @@
  * applied before the window is shown. Unhandled dispatcher exceptions are appended to a
  * size-capped log beside the settings file, and a warning is shown for each new message.
  */
+using System.IO;
 using System.Windows;
 using PortWho.Windows.Services;
 using PortWho.Desktop.Services;
