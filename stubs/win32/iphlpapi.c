@@ -113,8 +113,8 @@ static void find_owners(Socket *sockets, size_t count)
         closedir(proc);
 }
 
-/* Reads one /proc/net table; listeners_only keeps TCP's listening sockets. Returns the socket
-   count with *sockets allocated, or -1 with the Win32 error in *error. */
+/* Reads one /proc/net table, owners not yet found; listeners_only keeps TCP's listening sockets.
+   Returns the socket count with *sockets allocated, or -1 with the Win32 error in *error. */
 static long read_sockets(const char *file, int v6, int listeners_only, Socket **sockets, DWORD *error)
 {
     FILE *table = fopen(file, "r");
@@ -159,7 +159,6 @@ static long read_sockets(const char *file, int v6, int listeners_only, Socket **
         socket->inode = inode;
     }
     fclose(table);
-    find_owners(*sockets, (size_t)count);
     return count;
 }
 
@@ -186,6 +185,8 @@ static DWORD get_table(void *table, DWORD *size, DWORD family, int tcp)
         *size = (DWORD)needed;
         return ERROR_INSUFFICIENT_BUFFER;
     }
+    /* Only a table that fits needs its owners, so the size query skips the walk of every fd. */
+    find_owners(sockets, (size_t)count);
     *(DWORD *)table = (DWORD)count;
     BYTE *rows = (BYTE *)table + TABLE_HEADER;
     for (long i = 0; i < count; i++)
