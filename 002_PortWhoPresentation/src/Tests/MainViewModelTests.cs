@@ -147,6 +147,7 @@ public sealed class MainViewModelTests : IDisposable
         _vm.SelectedRow = TcpRow();
         // The stand-in's executables carry no Authenticode signature and no catalog lists them.
         Assert.Equal(SignatureStatus.NotSigned, _vm.SelectedRow.Signature.Status);
+        Assert.Equal(StatusTone.Warning, _vm.SelectedRow.SignatureTone);
 
         var raised = new List<string?>();
         _vm.Details!.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
@@ -181,9 +182,10 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [Fact]
-    public async Task Copy_summary_puts_the_selected_endpoint_on_the_clipboard()
+    public async Task Copy_summary_and_path_put_the_selected_endpoint_on_the_clipboard()
     {
         await _vm.InitializeAsync();
+        Assert.False(_vm.CopySelectedPathCommand.CanExecute(null));
         _vm.SelectedRow = TcpRow();
 
         _vm.CopySelectedSummaryCommand.Execute(null);
@@ -191,6 +193,40 @@ public sealed class MainViewModelTests : IDisposable
         Assert.StartsWith($"TCP 127.0.0.1:{Port} (IPv4, listening)", _clipboard.Text);
         Assert.Contains($"(PID {Environment.ProcessId})", _clipboard.Text);
         Assert.Equal("Copied endpoint details.", _vm.TransientMessage);
+
+        _vm.CopySelectedPathCommand.Execute(null);
+        Assert.Equal(Environment.ProcessPath, _clipboard.Text);
+    }
+
+    [Fact]
+    public async Task The_filter_keys_select_the_first_row_and_clear_the_port_and_search()
+    {
+        await _vm.InitializeAsync();
+        _vm.Filters.PortText = Text(Port);
+        _vm.Filters.SearchText = "no such program";
+        Assert.False(_vm.SelectFirstRowCommand.CanExecute(null));
+
+        _vm.Filters.ClearSearchCommand.Execute(null);
+        _vm.SelectFirstRowCommand.Execute(null);
+        Assert.Same(TcpRow(), _vm.SelectedRow);
+
+        _vm.Filters.ClearPortCommand.Execute(null);
+        Assert.False(_vm.Filters.IsActive);
+        Assert.False(_vm.Filters.ClearPortCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public async Task Only_a_process_that_could_not_be_read_is_marked_and_its_status_named()
+    {
+        await _vm.InitializeAsync();
+        var row = TcpRow();
+        Assert.False(row.HasProcessIssue);
+        Assert.Equal(row.ProcessNameText, row.ProcessAccessibleText);
+
+        var denied = new EndpointRowViewModel(
+            new InspectedEndpoint(row.Endpoint, row.Process with { Status = ProcessLookupStatus.AccessDenied }), 1, row.Key);
+        Assert.True(denied.HasProcessIssue);
+        Assert.Equal($"{row.ProcessNameText}, restricted", denied.ProcessAccessibleText);
     }
 
     [Fact]
