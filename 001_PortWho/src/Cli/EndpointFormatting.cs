@@ -70,12 +70,13 @@ internal static class EndpointFormatting
     /// </returns>
     internal static string ProcessLabel(ProcessInfo process)
     {
-        // Resolved prints the bare name, or "(unknown)" when it is null. Any other status adds a
-        // suffix, so AccessDenied gives "svchost.exe (access denied)" or just "(access denied)"
-        // without a name, NotFound gives "(exited)", and any status not listed gets "(lookup failed)".
+        // Resolved and System (the kernel's pseudo-processes) print the bare name, or "(unknown)"
+        // when it is null. Any other status adds a suffix, so AccessDenied gives "svchost.exe
+        // (access denied)" or just "(access denied)" without a name, NotFound gives "(exited)", and
+        // any status not listed gets "(lookup failed)".
         return process.Status switch
         {
-            ProcessLookupStatus.Resolved => process.Name ?? "(unknown)",
+            ProcessLookupStatus.Resolved or ProcessLookupStatus.System => process.Name ?? "(unknown)",
             ProcessLookupStatus.AccessDenied => Suffix(process.Name, "(access denied)"),
             ProcessLookupStatus.NotFound => Suffix(process.Name, "(exited)"),
             _ => Suffix(process.Name, "(lookup failed)"),

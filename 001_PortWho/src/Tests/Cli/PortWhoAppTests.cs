@@ -159,6 +159,25 @@ public sealed class PortWhoAppTests : IDisposable
         Assert.Empty(output.ToString());
     }
 
+    /// <summary>
+    /// A socket the kernel owns (process id 4) names the System process, whose lookup succeeded.
+    /// </summary>
+    [Fact]
+    public async Task A_kernel_owned_port_shows_the_system_process_without_a_failure()
+    {
+        using StringWriter output = new();
+
+        int code = await PortWhoApp.RunAsync(
+            ["445"],
+            output,
+            TextWriter.Null,
+            options => new InspectionServices(new KernelListener(), CreateServices(options).ProcessInspector),
+            CancellationToken.None);
+
+        Assert.Equal(0, code);
+        Assert.Contains($"  Process    System (PID 4){Environment.NewLine}", output.ToString());
+    }
+
     [Fact]
     public async Task Cancellation_stops_the_run_with_130()
     {
@@ -180,6 +199,15 @@ public sealed class PortWhoAppTests : IDisposable
         using StringWriter error = new();
         int code = await PortWhoApp.RunAsync(args, output, error, CreateServices, CancellationToken.None);
         return (code, output.ToString(), error.ToString());
+    }
+
+    /// <summary>
+    /// A table with one TCP listener on port 445 that the kernel owns.
+    /// </summary>
+    private sealed class KernelListener : INetworkEndpointProvider
+    {
+        public Task<IReadOnlyList<NetworkEndpoint>> GetEndpointsAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult<IReadOnlyList<NetworkEndpoint>>([new(TransportProtocol.Tcp, IPAddress.Any, 445, 4)]);
     }
 
     /// <summary>
