@@ -26,9 +26,13 @@ internal sealed class FakeSaveDialog(string directory) : IFileSaveService
 {
     public SaveFileRequest? Request { get; private set; }
 
+    /// <summary>Runs while the dialog is open, as the window's own work does behind a real one.</summary>
+    public Action? WhileOpen { get; set; }
+
     public string? PickSavePath(SaveFileRequest request)
     {
         Request = request;
+        WhileOpen?.Invoke();
         return Path.Combine(directory, request.SuggestedFileName);
     }
 

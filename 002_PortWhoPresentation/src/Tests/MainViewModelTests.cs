@@ -182,6 +182,24 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [Fact]
+    public async Task Json_export_keeps_the_capture_time_of_its_rows_when_a_refresh_runs_behind_the_dialog()
+    {
+        await _vm.InitializeAsync();
+        DateTimeOffset? captured = _vm.LastUpdated;
+        _files.WhileOpen = () =>
+        {
+            _time.Advance(TimeSpan.FromMinutes(1));
+            _vm.RefreshAsync().GetAwaiter().GetResult();
+        };
+
+        _vm.ExportJsonCommand.Execute(null);
+
+        Assert.NotEqual(captured, _vm.LastUpdated);
+        using var json = JsonDocument.Parse(File.ReadAllText(Path.Combine(_directory, Stamp + ".json")));
+        Assert.Equal(captured, json.RootElement.GetProperty("generatedAt").GetDateTimeOffset());
+    }
+
+    [Fact]
     public async Task Copy_summary_and_path_put_the_selected_endpoint_on_the_clipboard()
     {
         await _vm.InitializeAsync();

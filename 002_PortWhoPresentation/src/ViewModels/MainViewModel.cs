@@ -1233,6 +1233,9 @@ public sealed class MainViewModel : ObservableObject, IEndpointActions, IDisposa
     {
         // Exports the visible rows in their displayed order, not every captured row.
         var endpoints = _rows.Select(row => row.ToInspectedEndpoint()).ToList();
+        // The rows' capture time is taken with them: a refresh while the dialog is open must not
+        // stamp them with its own.
+        DateTimeOffset capturedAt = CapturedAt;
         // The file name is stamped with local time as yyyyMMdd-HHmmss, formatted with the
         // invariant culture so the digits never depend on the user's locale.
         string stamp = _time.GetLocalNow().ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
@@ -1252,7 +1255,7 @@ public sealed class MainViewModel : ObservableObject, IEndpointActions, IDisposa
         System.Text.Encoding encoding;
         if (format == ExportFormat.Json)
         {
-            document = EndpointExport.ToJson(endpoints, CapturedAt);
+            document = EndpointExport.ToJson(endpoints, capturedAt);
             // JSON is written as UTF-8 without a byte order mark, while CSV below gets one.
             encoding = new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
         }
