@@ -349,8 +349,8 @@ internal static class CommandLineParser
 
         // With neither flag given, both stay null and the options record leaves that filter unset.
         TransportProtocol? protocol = tcp ? TransportProtocol.Tcp : udp ? TransportProtocol.Udp : null;
-        AddressFamily? addressFamily = ipv4 ? System.Net.Sockets.AddressFamily.InterNetwork
-            : ipv6 ? System.Net.Sockets.AddressFamily.InterNetworkV6 : null;
+        AddressFamily? addressFamily = ipv4 ? AddressFamily.InterNetwork
+            : ipv6 ? AddressFamily.InterNetworkV6 : null;
 
         // Success is reached only after every argument passed, so no partial options are ever
         // returned.

@@ -51,8 +51,7 @@ internal static class EndpointFormatting
     internal static string AddressWithPort(NetworkEndpoint endpoint)
     {
         string address = endpoint.LocalAddress.ToString();
-        int port = endpoint.LocalPort;
-        string portText = port.ToString(CultureInfo.InvariantCulture);
+        string portText = endpoint.LocalPort.ToString(CultureInfo.InvariantCulture);
 
         return endpoint.LocalAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6
             ? $"[{address}]:{portText}"

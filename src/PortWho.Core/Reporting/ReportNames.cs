@@ -19,7 +19,7 @@ public static class ReportNames
     };
 
     /// <summary>
-    /// Returns the existing address-family string for an IP listener.
+    /// Returns the stable address-family string for an IP listener.
     /// </summary>
     public static string AddressFamily(AddressFamily family) => family switch
     {
@@ -29,7 +29,7 @@ public static class ReportNames
     };
 
     /// <summary>
-    /// Returns the existing stable JSON name for process-lookup status.
+    /// Returns the stable JSON name for process-lookup status.
     /// </summary>
     public static string ProcessStatus(ProcessLookupStatus status) => status switch
     {
@@ -42,7 +42,7 @@ public static class ReportNames
     };
 
     /// <summary>
-    /// Returns the existing stable JSON name for signature status.
+    /// Returns the stable JSON name for signature status.
     /// </summary>
     public static string SignatureStatus(SignatureStatus status) => status switch
     {

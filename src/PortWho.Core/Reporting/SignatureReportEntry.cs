@@ -23,7 +23,7 @@ public sealed record SignatureReportEntry(
     string? Detail)
 {
     /// <summary>
-    /// Creates a report entry from a core signature result in its existing display order.
+    /// Creates a report entry from a core signature result in its display order.
     /// </summary>
     public static SignatureReportEntry From(SignatureInfo signature)
     {

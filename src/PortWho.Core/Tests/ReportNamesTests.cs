@@ -57,7 +57,7 @@ public sealed class ReportNamesTests
     [InlineData(ProcessLookupStatus.NotFound, "notFound")]
     [InlineData(ProcessLookupStatus.System, "system")]
     [InlineData(ProcessLookupStatus.Failed, "failed")]
-    public void ProcessStatus_returns_existing_json_names(
+    public void ProcessStatus_returns_stable_json_names(
         ProcessLookupStatus status,
         string expected) => Assert.Equal(expected, ReportNames.ProcessStatus(status));
 
@@ -84,7 +84,7 @@ public sealed class ReportNamesTests
     [InlineData(SignatureStatus.NotSigned, "unsigned")]
     [InlineData(SignatureStatus.Invalid, "invalid")]
     [InlineData(SignatureStatus.Unavailable, "unavailable")]
-    public void SignatureStatus_returns_existing_json_names(
+    public void SignatureStatus_returns_stable_json_names(
         SignatureStatus status,
         string expected) => Assert.Equal(expected, ReportNames.SignatureStatus(status));
 
