@@ -92,7 +92,7 @@ public static class EndpointExport
         var process = inspected.Process;
         // The display state is worked out from the process and its signature together.
         // DescribeSignature then pairs it with the raw signature fields.
-        var signature = EndpointText.SignatureState(process, process.Signature, false);
+        var state = EndpointText.SignatureState(process, process.Signature, false);
 
         var builder = new StringBuilder();
         builder.Append(EndpointText.Protocol(endpoint.Protocol)).Append(' ')
@@ -118,7 +118,7 @@ public static class EndpointExport
             ? "none"
             : string.Join(", ", process.Services.Select(DescribeService)));
 
-        builder.Append("Signature  ").AppendLine(DescribeSignature(signature, process.Signature));
+        builder.Append("Signature  ").AppendLine(DescribeSignature(state, process.Signature));
 
         // TrimEnd drops the newline left by the last AppendLine, so the text ends with the
         // signature line.

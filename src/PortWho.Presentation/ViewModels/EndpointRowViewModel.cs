@@ -101,7 +101,7 @@ public sealed class EndpointRowViewModel : ObservableObject
     public string? ExecutablePath => Process.ExecutablePath;
 
     /// <summary>The row's current signature record. Starts as the capture's own record and is
-    /// replaced when Live mode's signature layer reports a definitive result.</summary>
+    /// replaced when a signature check reports a definitive result.</summary>
     public SignatureInfo Signature => _signature;
 
     /// <summary>True while a real signature check is in flight for this row (first enrichment
@@ -125,7 +125,7 @@ public sealed class EndpointRowViewModel : ObservableObject
         : SignatureVerdictText;
 
     /// <summary>Accessibility-facing process text — the visible "<name>, <status>" pair, since
-    /// the cell marker is decorative. Host services never leak in (DESIGN §18.2).</summary>
+    /// the cell marker is decorative. Host services never leak in.</summary>
     public string ProcessAccessibleText => ProcessStatusText.Length == 0
         ? ProcessNameText
         : $"{ProcessNameText}, {ProcessStatusText.ToLowerInvariant()}";

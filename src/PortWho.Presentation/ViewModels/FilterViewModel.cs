@@ -8,15 +8,13 @@
  * value-or-error pair instead of throwing.
  */
 using System.Globalization;
-using System.Net.Sockets;
+using PortWho.Core.Models;
 using PortWho.Core.Services;
 using PortWho.Presentation.Mvvm;
 
-using CoreTransport = PortWho.Core.Models.TransportProtocol;
-
 namespace PortWho.Presentation.ViewModels;
 
-/// <summary>Presentation view model owning the filter modal's fields (DESIGN §18.5). It
+/// <summary>Presentation view model owning the filter modal's fields. It
 /// translates user input into an <see cref="EndpointFilter"/> and validates the strict decimal
 /// port fields — no exceptions escape validation, and an invalid field simply contributes
 /// nothing to filtering while the apply affordance stays disabled with a message.</summary>
@@ -175,7 +173,7 @@ public sealed class FilterViewModel : ObservableObject
         }
     }
 
-    /// <summary>True when any criterion is set (active-state button text, DESIGN §18.9).</summary>
+    /// <summary>True when any criterion is set (active-state button text).</summary>
     public bool IsActive =>
         _portText.Length > 0 || _processIdText.Length > 0 || !string.IsNullOrWhiteSpace(_searchText) ||
         _protocol != ProtocolChoice.Any ||
@@ -194,8 +192,8 @@ public sealed class FilterViewModel : ObservableObject
         _port,
         _protocol switch
         {
-            ProtocolChoice.Tcp => CoreTransport.Tcp,
-            ProtocolChoice.Udp => CoreTransport.Udp,
+            ProtocolChoice.Tcp => TransportProtocol.Tcp,
+            ProtocolChoice.Udp => TransportProtocol.Udp,
             _ => null
         },
         _addressFamily switch
@@ -209,7 +207,7 @@ public sealed class FilterViewModel : ObservableObject
 
     /// <summary>Clears every criterion in one step (search, port, process ID, protocol, and
     /// address family), resets the modal, and — only if something was set — raises
-    /// <see cref="Changed"/> so filtering reverts immediately (DESIGN §18.5).</summary>
+    /// <see cref="Changed"/> so filtering reverts immediately.</summary>
     public void Clear()
     {
         // Captured before the reset, because IsActive is always false afterwards.
@@ -249,7 +247,7 @@ public sealed class FilterViewModel : ObservableObject
     }
 
     /// <summary>Clears every criterion except the port — the quick port filter replaces those
-    /// and only the modal may keep them (DESIGN §18.3). Goes through the normal
+    /// and only the modal may keep them. Goes through the normal
     /// <see cref="Clear"/>/<see cref="Changed"/> path so the fields refresh.</summary>
     public void ClearAllButPort()
     {
@@ -351,6 +349,6 @@ public sealed class FilterChangedEventArgs(FilterChangeKind kind) : EventArgs
 
     /// <summary>True when the change came from text being typed rather than a committed
     /// action — the change pass still happens, but rate-limited progressively instead of
-    /// live (DESIGN §18.3).</summary>
+    /// live.</summary>
     public bool IsTyping => Kind is FilterChangeKind.Port or FilterChangeKind.ProcessId or FilterChangeKind.Search;
 }
