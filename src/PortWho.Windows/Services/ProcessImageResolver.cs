@@ -200,8 +200,8 @@ internal sealed class ProcessImageResolver
 
         // A creation time after the port list was read means the process ID now belongs
         // to a process started later, which cannot be the port's owner.
-        if (times is { } created && TrustedNow() is { } reuseCheckBy
-            && IsCreatedAfter(created.Created, _listReadBy, reuseCheckBy))
+        if (times is { } known && TrustedNow() is { } reuseCheckBy
+            && IsCreatedAfter(known.Created, _listReadBy, reuseCheckBy))
         {
             // The reuse test runs before the exit test, so a later process on the same ID is never
             // described as the owner. Example: with _listReadBy at 1,000 and reuseCheckBy at
@@ -351,7 +351,7 @@ internal sealed class ProcessImageResolver
         // Without times, or with a set-back clock, no exit time can be placed, so the generic
         // exited text is used.
         string detail = times is { } t && TrustedNow() is { } bound
-            ? ProcessImageResolver.DescribeExit(t.Created, t.Exited, _listReadNotBeforeTick, _listReadNotBefore, bound)
+            ? DescribeExit(t.Created, t.Exited, _listReadNotBeforeTick, _listReadNotBefore, bound)
             : ExitedDetail;
 
         // With no path of either kind, the name falls back to the snapshot and may be null.
@@ -365,8 +365,7 @@ internal sealed class ProcessImageResolver
     private static bool HasExited(SafeProcessHandle process)
     {
         // A failed query counts as not exited, so the process is then treated as still running.
-        bool queried = Kernel32.GetExitCodeProcess(process, out uint exitCode);
-        return queried && exitCode != StillActive;
+        return Kernel32.GetExitCodeProcess(process, out uint exitCode) && exitCode != StillActive;
     }
 
     /// <remarks>

@@ -19,7 +19,7 @@ namespace PortWho.Windows.Services;
 internal sealed class ServiceProcessMap
 {
     private const uint ScManagerEnumerateService = 0x0004;
-    private const int ScStatusProcessInfo = 0;
+    private const int ScEnumProcessInfo = 0;
     /// <summary>
     /// Selects services that run in their own process or share one; drivers are excluded.
     /// </summary>
@@ -78,9 +78,9 @@ internal sealed class ServiceProcessMap
                 // The first pass offers no buffer and size zero; a failure with ERROR_MORE_DATA
                 // then reports bytesNeeded. Later passes fill the buffer and continue from
                 // resumeHandle.
-                bool initial = Advapi32.EnumServicesStatusEx(
+                bool succeeded = Advapi32.EnumServicesStatusEx(
                     manager,
-                    ScStatusProcessInfo,
+                    ScEnumProcessInfo,
                     ServiceWin32,
                     ServiceStateAll,
                     buffer,
@@ -91,8 +91,8 @@ internal sealed class ServiceProcessMap
                     null);
 
                 // ERROR_MORE_DATA is the only expected failure; any other error aborts the load.
-                int error = initial ? 0 : Marshal.GetLastPInvokeError();
-                if (!initial && error != ErrorMoreData)
+                int error = succeeded ? 0 : Marshal.GetLastPInvokeError();
+                if (!succeeded && error != ErrorMoreData)
                 {
                     throw new Win32Exception(error);
                 }
@@ -105,7 +105,7 @@ internal sealed class ServiceProcessMap
                 }
 
                 // Success means the last page has been read.
-                if (initial)
+                if (succeeded)
                 {
                     break;
                 }
