@@ -10,7 +10,7 @@ namespace PortWho.Desktop.Services;
 /// <summary>
 /// Elevation, read exactly once. A process never gains or loses administrator
 /// rights, so the answer is safe to memoise; re-reading the token on every
-/// render would be wasted work and obscure the single decision to relaunch.
+/// render would be wasted work.
 /// </summary>
 internal sealed class WindowsAppEnvironment : IAppEnvironment
 {

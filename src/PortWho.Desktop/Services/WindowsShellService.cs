@@ -9,7 +9,7 @@ using PortWho.Presentation.Services;
 namespace PortWho.Desktop.Services;
 
 /// <summary>
-/// Reveals an exported file in Explorer with its item selected. Explorer
+/// Reveals a file in Explorer with its item selected. Explorer
 /// expects an STA thread, so the task may complete from another thread after
 /// the UI has been dispatched.
 /// </summary>
@@ -50,8 +50,8 @@ internal sealed class WindowsShellService : IShellService
 
     private static bool ShowInFolder(string filePath)
     {
-        // Verify, not assume: the file may have been removed between export
-        // and the Open-folder click. A missing file returns false -- a
+        // Verify, not assume: the file may have been removed since its path
+        // was read. A missing file returns false -- a
         // typed fact for the caller -- not an exception.
         if (!File.Exists(filePath))
         {

@@ -5,7 +5,6 @@
 using System.IO;
 using Microsoft.Win32;
 using PortWho.Presentation.Services;
-using WpfApplication = System.Windows.Application;
 using Window = System.Windows.Window;
 
 namespace PortWho.Desktop.Services;

@@ -10,8 +10,7 @@ namespace PortWho.Desktop.Settings;
 /// The settings file is a forward-compatible record: every member has a safe
 /// default, <see cref="Version"/> records the schema the file was written
 /// with, and unknown members in the file are ignored rather than rejected.
-/// Persisted topology is never a query -- only presentation preferences live
-/// here.
+/// Only presentation preferences live here.
 /// </summary>
 public sealed record DesktopSettings
 {

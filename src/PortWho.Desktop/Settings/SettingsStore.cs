@@ -14,8 +14,8 @@ namespace PortWho.Desktop.Settings;
 /// The desktop shell's only persistence: one JSON record.
 /// Reads never throw (a missing, corrupt or unreadable file is
 /// <see cref="DesktopSettings.Default"/>). Writes are atomic and report
-/// failure to the caller, which turns it into a non-modal notice rather than
-/// a crash: a launch must not fail because the settings file is read-only.
+/// failure to the caller rather than throwing: a launch must not fail because
+/// the settings file is read-only.
 /// </summary>
 public sealed class SettingsStore
 {
@@ -64,7 +64,7 @@ public sealed class SettingsStore
 
     /// <summary>
     /// Persists atomically (write a sibling temp file, then replace). The
-    /// value is sanitised first, so no caller can persist rejected topology.
+    /// value is sanitised first, so no caller can persist rejected values.
     /// Returns false on any I/O failure instead of throwing.
     /// </summary>
     public bool Save(DesktopSettings settings)

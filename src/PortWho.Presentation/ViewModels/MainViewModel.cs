@@ -731,9 +731,9 @@ public sealed class MainViewModel : ObservableObject, IEndpointActions, IDisposa
                 var found = new Dictionary<string, SignatureInfo>(StringComparer.Ordinal);
                 foreach (string path in paths)
                 {
-                    if (_signatures.TryGetCached(path, out SignatureInfo? info))
+                    if (_signatures.TryGetCached(path, out SignatureInfo info))
                     {
-                        found[path] = info!;
+                        found[path] = info;
                     }
                 }
 
@@ -753,7 +753,7 @@ public sealed class MainViewModel : ObservableObject, IEndpointActions, IDisposa
             return;
         }
 
-        var unchecked_ = 0;
+        var notChecked = 0;
         // Filtered again because a row can have received a result after the pending list was
         // built.
         foreach (EndpointRowViewModel row in pending.Where(row => row.IsSignaturePending))
@@ -765,13 +765,13 @@ public sealed class MainViewModel : ObservableObject, IEndpointActions, IDisposa
             else
             {
                 row.SetSignature(SignatureInfo.NotChecked);
-                unchecked_++;
+                notChecked++;
             }
         }
 
         // The message appears only when cancellation left rows unverified. A failed scan resolves
         // its rows silently.
-        if (cancelled && unchecked_ > 0)
+        if (cancelled && notChecked > 0)
         {
             ShowMessage("Signature verification was cancelled.");
         }
@@ -794,9 +794,9 @@ public sealed class MainViewModel : ObservableObject, IEndpointActions, IDisposa
             token.ThrowIfCancellationRequested();
             string? path = endpoint.Process.ExecutablePath;
             // Rows without a path are skipped, and each path is added at most once.
-            if (path is not null && !found.ContainsKey(path) && _signatures.TryGetCached(path, out SignatureInfo? info))
+            if (path is not null && !found.ContainsKey(path) && _signatures.TryGetCached(path, out SignatureInfo info))
             {
-                found.Add(path, info!);
+                found.Add(path, info);
             }
         }
 
